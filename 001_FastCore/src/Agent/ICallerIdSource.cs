@@ -1,0 +1,11 @@
+namespace Fast.Core.Agent;
+
+/// <summary>
+/// Run receives the token that ends it. Attached is read separately.
+/// </summary>
+public interface ICallerIdSource
+{
+    bool Attached { get; }
+
+    System.Threading.Tasks.Task Run(System.Threading.CancellationToken cancellation);
+}
