@@ -345,7 +345,7 @@ public sealed class SetupApi
         // running.
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
 
-        var found = transport == ConnectionType.Network
+        var found = transport == ConnectionType.WIFI
             ? await NetworkScan.Run(9100, 400, null, timeout.Token)
             : await _platform.Scan(transport, timeout.Token);
 
@@ -359,7 +359,7 @@ public sealed class SetupApi
             {
                 var node = JsonSerializer.SerializeToNode(d, Util.Json.Options)!.AsObject();
                 // This counts as added only when HardwareKey has the form Type:identifier in lower
-                // case. For example, Type Network and "AB:CD" give "Network:ab:cd".
+                // case. For example, Type WIFI and "AB:CD" give "WIFI:ab:cd".
                 node["added"] = known.Contains($"{d.Type}:{d.Identifier.ToLowerInvariant()}");
                 return (JsonNode)node;
             })

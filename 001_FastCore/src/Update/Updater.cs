@@ -63,7 +63,7 @@ public sealed class Updater
         _jobs = jobs;
         _host = host;
         _http = new HttpClient(http ?? new HttpClientHandler()) { Timeout = TimeSpan.FromMinutes(10) };
-        _arch = arch ?? RuntimeInformation.OSArchitecture.ToString().ToLowerInvariant();
+        _arch = arch ?? RuntimeInformation.RuntimeIdentifier;
         _currentVersion = currentVersion ?? AppInfo.Version;
         // The key the release files must be signed with.
         _publicKey = publicKey ?? "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEbSs/C/djH0zA+Nr8kuA5X7FIShJh0q4qoWbu/5qdE7TqctX5CeO0VEavWZo2MuWdt+0Tz7KTNho2zT9kquuwig==";
