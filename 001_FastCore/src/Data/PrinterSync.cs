@@ -91,6 +91,8 @@ public sealed class PrinterSync
     await _lock.WaitAsync();
     try
     {
+      // A pull that held the lock meanwhile merged the server's old default back in.
+      _repository.SetDefault(id);
       // The crown belongs to one printer everywhere, so move it on all of them.
       var now = Now();
       foreach (var printer in _repository.All())

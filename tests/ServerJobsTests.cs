@@ -1,0 +1,146 @@
+using System.Text.Json.Nodes;
+using Fast.Core.Agent;
+using Fast.Core.Data;
+using Fast.Core.Setup;
+
+namespace Fast.Tests;
+
+public class ServerJobsTests
+{
+    private static IEnumerable<JsonNode> Rows(JsonObject state, string list) => state[list]!.AsArray().Select(n => n!);
+
+    [Fact]
+    public async Task PairingWithACodeFromTheServer()
+    {
+        await using var stand = await Stand.Start();
+        using var shop = new Shop();
+        var code = (await stand.Admin("/admin/pairing-codes"))["code"]!.GetValue<string>();
+
+        var paired = (await shop.Setup.Call("pair", new JsonObject { ["code"] = code, ["apiBase"] = stand.Server.HttpBase + "/" }))!;
+
+        Assert.Equal("Stand-in Bistro", paired["storeName"]!.GetValue<string>());
+        Assert.True(shop.Credentials.IsPaired);
+        Assert.Equal(stand.Server.HttpBase, shop.Credentials.ApiBase);
+        Assert.Equal($"private-device{shop.Credentials.DeviceId}", shop.Credentials.DeviceChannel);
+
+        // The POS page asking again is told this computer is already paired.
+        await shop.Bridge.Handle($$"""{"type":"pair","code":"{{code}}"}""");
+        var answer = shop.Host.Events.Single(e => e.Name == "fast-pair-result").Detail!;
+        Assert.Equal("already_paired", answer["reason"]!.GetValue<string>());
+
+        // A code is good for one pairing.
+        using var other = new Shop();
+        var refused = await Assert.ThrowsAsync<SetupException>(() =>
+            other.Setup.Call("pair", new JsonObject { ["code"] = code, ["apiBase"] = stand.Server.HttpBase }));
+        Assert.Contains("not valid", refused.Message);
+        Assert.False(other.Credentials.IsPaired);
+    }
+
+    [Fact]
+    public async Task PrintersFollowTheServerBothWays()
+    {
+        await using var stand = await Stand.Start();
+        using var shop = await stand.Paired();
+        shop.Agent.Start();
+
+        var saved = (await shop.Setup.Call("savePrinter", Shop.PrinterInput("Kitchen", 9100, "KITCHEN")))!;
+        Assert.True(saved["pushed"]!.GetValue<bool>());
+        var kitchen = shop.Printers.All().Single();
+        var row = Rows(await stand.State(), "printers").Single();
+        Assert.Equal((kitchen.ServerId, "Kitchen", "KITCHEN"), (row["id"]!.GetValue<long>(), row["name"]!.GetValue<string>(), row["type"]!.GetValue<string>()));
+
+        // Renamed on the server, it arrives through printer.updated.
+        await Stand.Eventually(() => shop.Agent.Status == AgentStatus.Online, "the agent to connect");
+        var renamed = row.DeepClone().AsObject();
+        renamed["name"] = "Hot kitchen";
+        await stand.Admin("/admin/printers", renamed);
+        await Stand.Eventually(() => shop.Printers.GetById(kitchen.Id)?.Name == "Hot kitchen", "the renamed printer");
+
+        // A printer the server gained is pulled by sync; the default moves on both sides.
+        var bar = (await stand.Admin("/admin/printers", new JsonObject
+        {
+            ["name"] = "Bar", ["type"] = "BAR", ["transport"] = "WIFI", ["address"] = "127.0.0.1:9101",
+        }))["id"]!.GetValue<long>();
+        await shop.Setup.Call("sync", null);
+        var local = shop.Printers.GetByServerId(bar)!;
+        await shop.Setup.Call("setDefault", new JsonObject { ["id"] = local.Id });
+        Assert.True(shop.Printers.GetById(local.Id)!.IsDefault);
+        Assert.True(Rows(await stand.State(), "printers").Single(p => p["id"]!.GetValue<long>() == bar)["is_default"]!.GetValue<bool>());
+
+        await shop.Setup.Call("deletePrinter", new JsonObject { ["id"] = kitchen.Id });
+        Assert.DoesNotContain(Rows(await stand.State(), "printers"), p => p["id"]!.GetValue<long>() == kitchen.ServerId);
+        // A pull already under way may bring it back once, until the server's delete event.
+        await Stand.Eventually(() => shop.Printers.All().Count == 1, "the delete to settle");
+
+        var state = (await shop.Setup.Call("unpair", null))!;
+        Assert.False(state["paired"]!.GetValue<bool>());
+        // The printers stay, as local ones to push to the next shop.
+        Assert.True(shop.Printers.All().Single().Dirty);
+    }
+
+    private static async Task<(long ServerId, long LocalId)> PrinterOn(Shop shop, int port)
+    {
+        await shop.Setup.Call("savePrinter", Shop.PrinterInput("Front", port));
+        var printer = shop.Printers.All().Single();
+        return (printer.ServerId!.Value, printer.Id);
+    }
+
+    private static async Task<JsonNode> Job(Stand stand, long jobId) =>
+        Rows(await stand.State(), "jobs").Single(j => j["jobId"]!.GetValue<long>() == jobId);
+
+    [Fact]
+    public async Task AJobFromTheServerPrintsAndIsAcknowledged()
+    {
+        await using var stand = await Stand.Start();
+        using var printer = new FakePrinter();
+        using var shop = await stand.Paired();
+        var (serverId, _) = await PrinterOn(shop, printer.Port);
+        shop.Agent.Start();
+        await Stand.Eventually(() => shop.Agent.Status == AgentStatus.Online, "the agent to connect");
+
+        var pushed = (await stand.Admin("/admin/jobs", new JsonObject { ["printerId"] = serverId, ["markup"] = "<BOLD>Order 17\n" }))["jobId"]!.GetValue<long>();
+        Assert.True(PrintingTests.Carries((await printer.Next())!, "Order 17"));
+        var fetched = (await stand.Admin("/admin/jobs", new JsonObject { ["printerId"] = serverId, ["markup"] = "Held on the server\n", ["fetch"] = true }))["jobId"]!.GetValue<long>();
+        Assert.True(PrintingTests.Carries((await printer.Next())!, "Held on the server"));
+
+        foreach (var id in new[] { pushed, fetched })
+            await Stand.Eventually(async () => (await Job(stand, id))["acks"]!.AsArray().Any(a => a!["ok"]!.GetValue<bool>()), $"the ack of job {id}");
+        Assert.Equal(Fast.Core.Data.Job.Printed, shop.Jobs.Get(pushed)!.Status);
+    }
+
+    [Fact]
+    public async Task AJobWhosePrinterRefusesIsReportedAndKeptForItsRetry()
+    {
+        await using var stand = await Stand.Start();
+        int port;
+        using (var gone = new FakePrinter()) port = gone.Port;
+        using var shop = await stand.Paired();
+        var (serverId, _) = await PrinterOn(shop, port);
+        shop.Agent.Start();
+        await Stand.Eventually(() => shop.Agent.Status == AgentStatus.Online, "the agent to connect");
+
+        var id = (await stand.Admin("/admin/jobs", new JsonObject { ["printerId"] = serverId, ["markup"] = "Nobody hears this\n" }))["jobId"]!.GetValue<long>();
+
+        await Stand.Eventually(async () => (await Job(stand, id))["acks"]!.AsArray().Count > 0, "the failure report");
+        Assert.False((await Job(stand, id))["acks"]![0]!["ok"]!.GetValue<bool>());
+        var kept = shop.Jobs.Get(id)!;
+        Assert.Equal((Fast.Core.Data.Job.Queued, 1), (kept.Status, kept.Attempts));
+        Assert.True(kept.NextAttemptAt > 0);
+    }
+
+    [Fact]
+    public async Task TheAgentIsOnlineOnceConnectedAndUnpairedOnceRevoked()
+    {
+        await using var stand = await Stand.Start();
+        using var shop = await stand.Paired();
+        Assert.Equal(AgentStatus.Connecting, shop.Agent.Status);
+        shop.Agent.Start();
+
+        await Stand.Eventually(() => shop.Agent.Status == AgentStatus.Online, "the agent to connect");
+        await Stand.Eventually(async () => Rows(await stand.State(), "devices").Single()["state"]?.GetValue<string>() == "Online", "an Online heartbeat");
+
+        await stand.Admin("/admin/revoke", new JsonObject { ["deviceId"] = shop.Credentials.DeviceId });
+        await Stand.Eventually(() => shop.Agent.Status == AgentStatus.Unpaired, "the agent to notice");
+        Assert.False(shop.Credentials.IsPaired);
+    }
+}
