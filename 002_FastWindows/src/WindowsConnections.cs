@@ -13,7 +13,7 @@ internal sealed class WindowsConnections : IPrinterConnectionFactory
     public IPrinterConnection Create(Printer? printer)
     {
         // A network printer uses TCP even when it also has a queue name.
-        if (printer is { Transport: ConnectionType.Network })
+        if (printer is { Transport: ConnectionType.WIFI })
         {
             return TcpConnection.For(printer);
         }
@@ -26,7 +26,7 @@ internal sealed class WindowsConnections : IPrinterConnectionFactory
 
         // A Bluetooth printer without a queue gets a serial connection. Anything else, including a
         // null printer, throws.
-        return printer is { Transport: ConnectionType.Bluetooth }
+        return printer is { Transport: ConnectionType.BLUETOOTH }
             ? new BluetoothSerialConnection(printer)
             : throw new InvalidOperationException(
                 "Add this printer in Windows first, then pick it from the USB list.");

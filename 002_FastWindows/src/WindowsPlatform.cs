@@ -66,17 +66,17 @@ internal sealed class WindowsPlatform : IPlatform
     public Task<IReadOnlyList<DiscoveredDevice>> Scan(ConnectionType transport, CancellationToken cancellation) =>
         transport switch
         {
-            ConnectionType.Bluetooth => Task.Run(SearchBluetooth, cancellation),
+            ConnectionType.BLUETOOTH => Task.Run(SearchBluetooth, cancellation),
 
             // Reading the installed queues is done off the UI thread.
-            ConnectionType.Spooler => Task.Run<IReadOnlyList<DiscoveredDevice>>(() =>
+            ConnectionType.USB => Task.Run<IReadOnlyList<DiscoveredDevice>>(() =>
                 [.. from name in PrinterSettings.InstalledPrinters.Cast<string>()
                  where !NotPrinters.Any(skip => name.StartsWith(skip, StringComparison.OrdinalIgnoreCase))
                  select new DiscoveredDevice
                  {
                      // Queues are dropped by case-insensitive prefix, so any name starting with an
                      // entry in NotPrinters is left out.
-                     Type = ConnectionType.Spooler,
+                     Type = ConnectionType.USB,
                      Name = name,
                      Identifier = "spool:" + name, // tell the picker to use the spooler
                      Detail = "Installed in Windows",
@@ -95,7 +95,7 @@ internal sealed class WindowsPlatform : IPlatform
          select new DiscoveredDevice
          {
              // Bluetooth devices are identified by address.
-             Type = ConnectionType.Bluetooth,
+             Type = ConnectionType.BLUETOOTH,
              Name = device.Name,
              Identifier = device.Address,
              Bonded = device.Paired,
@@ -116,34 +116,34 @@ internal sealed class WindowsPlatform : IPlatform
         new ChecklistItem(
             "autostart",
             "Start with Windows",
-            detail: StartWithWindows
+            Detail: StartWithWindows
                 ? "Opens by itself after a restart"
                 : "Off, the POS stays closed after a restart",
-            done: StartWithWindows,
-            actionLabel: "Turn on"),
+            Done: StartWithWindows,
+            ActionLabel: "Turn on"),
 
         new ChecklistItem(
             "sleep",
             "Never sleeps",
-            detail: _settings.KeepScreenOn
+            Detail: _settings.KeepScreenOn
                 ? "The screen and the computer stay on while the POS is open"
                 : "The screen may go dark during service",
-            done: _settings.KeepScreenOn,
-            actionLabel: "Turn on"),
+            Done: _settings.KeepScreenOn,
+            ActionLabel: "Turn on"),
 
         new ChecklistItem(
             "signin",
             "Signs in by itself",
-            detail: "After a power cut Windows should not wait at the password screen",
-            done: _opened.Contains("signin"),
-            actionLabel: "Open settings"),
+            Detail: "After a power cut Windows should not wait at the password screen",
+            Done: _opened.Contains("signin"),
+            ActionLabel: "Open settings"),
 
         new ChecklistItem(
             "hours",
             "Updates outside opening hours",
-            detail: "Set active hours so Windows does not restart for an update during service",
-            done: _opened.Contains("hours"),
-            actionLabel: "Open settings")
+            Detail: "Set active hours so Windows does not restart for an update during service",
+            Done: _opened.Contains("hours"),
+            ActionLabel: "Open settings")
     ];
 
     /// <summary>
