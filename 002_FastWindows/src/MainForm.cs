@@ -86,10 +86,13 @@ internal sealed class MainForm : Form, IBridgeHost
         Activate();
     });
 
-    /// <summary>Runs on the UI thread, from whichever thread asks; nothing once the window is gone.</summary>
+    /// <summary>
+    /// Runs on the UI thread, from whichever thread asks; nothing before the window has a handle,
+    /// when there is neither a thread to reach nor a page to change, or once it is gone.
+    /// </summary>
     public void RunOnUi(Action action)
     {
-        if (IsDisposed) return;
+        if (IsDisposed || !IsHandleCreated) return;
         if (!InvokeRequired)
         {
             action();
@@ -108,13 +111,13 @@ internal sealed class MainForm : Form, IBridgeHost
     /// <summary>Runs against the page on the UI thread; default while there is no page yet.</summary>
     public Task<T?> OnUi<T>(Func<CoreWebView2, Task<T>> action)
     {
+        if (IsDisposed || !IsHandleCreated) return Task.FromResult<T?>(default);
         var done = new TaskCompletionSource<T?>(TaskCreationOptions.RunContinuationsAsynchronously);
         RunOnUi(async () =>
         {
             try { done.TrySetResult(_web.CoreWebView2 is { } core ? await action(core) : default); }
             catch (Exception error) { done.TrySetException(error); }
         });
-        if (IsDisposed) done.TrySetResult(default);
         return done.Task;
     }
 
