@@ -27,6 +27,21 @@ public class PrintingTests
     }
 
     [Fact]
+    public void ADamagedSettingsFileReadsAsTheDefaults()
+    {
+        using var shop = new Shop();
+        shop.Settings.Fullscreen = false;
+        File.WriteAllText(Path.Combine(shop.Data, "settings.json"), "{\"fullscreen\": fal");
+
+        var settings = new Fast.Core.Data.AppSettings(shop.Data);
+
+        Assert.True(settings.Fullscreen);
+        settings.CallerIdPort = " COM3 ";
+        Assert.Equal("COM3", new Fast.Core.Data.AppSettings(shop.Data).CallerIdPort);
+        Assert.False(File.Exists(Path.Combine(shop.Data, "settings.json.tmp")));
+    }
+
+    [Fact]
     public async Task ABadPrinterIsAnsweredWithItsFieldErrorsAndNotSaved()
     {
         using var shop = new Shop();

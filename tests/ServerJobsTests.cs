@@ -98,6 +98,8 @@ public class ServerJobsTests
         shop.Agent.Start();
         await Stand.Eventually(() => shop.Agent.Status == AgentStatus.Online, "the agent to connect");
 
+        // A job for another till of the shop is that till's.
+        var elsewhere = (await stand.Admin("/admin/jobs", new JsonObject { ["printerId"] = serverId, ["markup"] = "Not here\n", ["deviceId"] = shop.Credentials.DeviceId + 1 }))["jobId"]!.GetValue<long>();
         var pushed = (await stand.Admin("/admin/jobs", new JsonObject { ["printerId"] = serverId, ["markup"] = "<BOLD>Order 17\n" }))["jobId"]!.GetValue<long>();
         Assert.True(PrintingTests.Carries((await printer.Next())!, "Order 17"));
         var fetched = (await stand.Admin("/admin/jobs", new JsonObject { ["printerId"] = serverId, ["markup"] = "Held on the server\n", ["fetch"] = true }))["jobId"]!.GetValue<long>();
@@ -106,6 +108,8 @@ public class ServerJobsTests
         foreach (var id in new[] { pushed, fetched })
             await Stand.Eventually(async () => (await Job(stand, id))["acks"]!.AsArray().Any(a => a!["ok"]!.GetValue<bool>()), $"the ack of job {id}");
         Assert.Equal(Fast.Core.Data.Job.Printed, shop.Jobs.Get(pushed)!.Status);
+        Assert.Null(shop.Jobs.Get(elsewhere));
+        Assert.Empty((await Job(stand, elsewhere))["acks"]!.AsArray());
     }
 
     [Fact]
