@@ -58,8 +58,8 @@ internal sealed class MainForm : Form, IBridgeHost
             if (ShowingSetup) _web.CoreWebView2?.PostWebMessageAsJson("""{"type":"setup-changed"}""");
         });
 
-        Resize += (_, _) => _capturable = Visible && WindowState != FormWindowState.Minimized;
-        VisibleChanged += (_, _) => _capturable = Visible && WindowState != FormWindowState.Minimized;
+        Resize += (_, _) => NoteCapturable();
+        VisibleChanged += (_, _) => NoteCapturable();
         Load += async (_, _) => await Start();
         ApplySettings();
     }
@@ -68,6 +68,9 @@ internal sealed class MainForm : Form, IBridgeHost
     public bool IsCapturable => _capturable && _web.CoreWebView2 is not null;
 
     public string? CurrentUrl => _currentUrl;
+
+    /// <summary>Kept in a field because the support agent asks from other threads.</summary>
+    private void NoteCapturable() => _capturable = Visible && WindowState != FormWindowState.Minimized;
 
     private bool ShowingSetup => _currentUrl?.StartsWith(SetupOrigin, StringComparison.Ordinal) == true;
 
@@ -151,7 +154,7 @@ internal sealed class MainForm : Form, IBridgeHost
         core.SourceChanged += (_, _) => _currentUrl = core.Source;
         core.NavigationCompleted += OnNavigated;
         core.WebMessageReceived += OnMessage;
-        _capturable = Visible && WindowState != FormWindowState.Minimized;
+        NoteCapturable();
 
         if (!_services.Credentials.IsPaired || !_services.Settings.ChecklistDone) ShowSetup(_services.Credentials.IsPaired ? SettingsRoute.Printers : SettingsRoute.Pairing);
         else ShowPos();
