@@ -59,7 +59,7 @@ public class ServerJobsTests
         // A printer the server gained is pulled by sync; the default moves on both sides.
         var bar = (await stand.Admin("/admin/printers", new JsonObject
         {
-            ["name"] = "Bar", ["type"] = "BAR", ["transport"] = "WIFI", ["address"] = "127.0.0.1:9101",
+            ["name"] = "Bar", ["type"] = "BAR", ["transport"] = "WIFI", ["address"] = "127.0.0.1:9101", ["device_id"] = shop.Credentials.DeviceId,
         }))["id"]!.GetValue<long>();
         await shop.Setup.Call("sync", null);
         var local = shop.Printers.GetByServerId(bar)!;
@@ -76,6 +76,20 @@ public class ServerJobsTests
         Assert.False(state["paired"]!.GetValue<bool>());
         // The printers stay, as local ones to push to the next shop.
         Assert.True(shop.Printers.All().Single().Dirty);
+    }
+
+    [Fact]
+    public async Task PairingAgainKeepsOneSetOfPrinters()
+    {
+        await using var stand = await Stand.Start();
+        using var shop = await stand.Paired();
+        foreach (var (name, port) in new[] { ("Front", 9100), ("Kitchen", 9101), ("Bar", 9102) })
+            await shop.Setup.Call("savePrinter", Shop.PrinterInput(name, port));
+
+        await shop.Setup.Call("unpair", null);
+        await stand.Paired(shop);
+        await shop.Setup.Call("sync", null);
+        Assert.Equal(3, shop.Printers.All().Count);
     }
 
     private static async Task<(long ServerId, long LocalId)> PrinterOn(Shop shop, int port)

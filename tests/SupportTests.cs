@@ -10,9 +10,15 @@ public class SupportTests
     private sealed class Window : ISupportShell
     {
         public readonly List<IReadOnlyList<SupportInputEvent>> Played = [];
+        /// <summary>The limits of the latest capture, as "maxEdge/maxBytes".</summary>
+        public volatile string? Limits;
         public bool IsVisible => true;
         public string? CurrentUrl => "https://pos.test/till";
-        public Task<ScreenFrame> Capture(int maxEdge, int maxBytes) => Task.FromResult(new ScreenFrame([0xFF, 0xD8, 0xFF, 0xD9], 2, 1));
+        public Task<ScreenFrame> Capture(int maxEdge, int maxBytes)
+        {
+            Limits = $"{maxEdge}/{maxBytes}";
+            return Task.FromResult(new ScreenFrame([0xFF, 0xD8, 0xFF, 0xD9], 2, 1));
+        }
         public Task Reload() => Task.CompletedTask;
         public Task ClearCache() => Task.CompletedTask;
         public Task ApplyPageUpdate() => Task.CompletedTask;
@@ -81,9 +87,13 @@ public class SupportTests
         var device = shop.Credentials.DeviceId;
         await Stand.Eventually(() => shop.Agent.Status == Fast.Core.Agent.AgentStatus.Online, "the agent to connect");
 
-        var live = (await stand.Admin("/admin/support", new JsonObject { ["deviceId"] = device, ["command"] = "live" }))["id"]!.GetValue<long>();
+        var live = (await stand.Admin("/admin/support", new JsonObject
+        {
+            ["deviceId"] = device, ["command"] = "live", ["args"] = new JsonObject { ["maxEdge"] = 640, ["maxBytes"] = 50000 },
+        }))["id"]!.GetValue<long>();
         Assert.True((await Answered(stand, live))["ok"]!.GetValue<bool>());
         await Stand.Eventually(async () => (await stand.State())["devices"]![0]!["frames"]!.GetValue<int>() > 0, "a frame");
+        Assert.Equal("640/50000", window.Limits);
 
         var offScreen = new JsonArray(new JsonObject { ["type"] = "tap", ["x"] = 1.5, ["y"] = 0.5 });
         var tooMany = new JsonArray(Enumerable.Range(0, InputRules.MaxEvents + 1).Select(_ => (JsonNode?)new JsonObject { ["type"] = "key", ["key"] = "enter" }).ToArray());
@@ -95,5 +105,9 @@ public class SupportTests
         await Task.Delay(300);
         var played = Assert.Single(window.Played);
         Assert.Equal(new SupportInputEvent("tap", 0.25f, 0.75f), Assert.Single(played));
+
+        // A second live without limits goes back to the defaults.
+        await stand.Admin("/admin/support", new JsonObject { ["deviceId"] = device, ["command"] = "live" });
+        await Stand.Eventually(() => window.Limits == "1280/122880", "frames at the default limits");
     }
 }

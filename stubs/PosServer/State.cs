@@ -97,7 +97,7 @@ public sealed class State(Func<int> httpsPort)
                 {
                     ["deviceId"] = device.Id, ["phone"] = Text(input, "phone"), ["raw"] = input?["raw"]?.DeepClone(), ["at"] = Now(),
                 }),
-                "printer.listForDevice" => new JsonArray(ShopPrinters(device).Select(p => p.DeepClone()).ToArray()),
+                "printer.listForDevice" => new JsonArray(DevicePrinters(device).Select(p => p.DeepClone()).ToArray()),
                 "printer.upsertFromDevice" => UpsertPrinter(device.ShopId, device.Id, input!.AsObject()),
                 "printer.removeFromDevice" => RemovePrinter(device, input),
                 "printJob.pending" => new JsonArray(_jobs
@@ -171,8 +171,9 @@ public sealed class State(Func<int> httpsPort)
         return new JsonObject { ["watching"] = DateTimeOffset.UtcNow < device.WatchingUntil };
     }
 
-    private IEnumerable<JsonObject> ShopPrinters(Device device) =>
-        _printers.Where(p => p["restaurant_id"]!.GetValue<long>() == device.ShopId);
+    // A till's printers are its own lines of the shop.
+    private IEnumerable<JsonObject> DevicePrinters(Device device) =>
+        _printers.Where(p => p["restaurant_id"]!.GetValue<long>() == device.ShopId && p["device_id"]?.GetValue<long>() == device.Id);
 
     /// <summary>Inserts a printer, or updates the one its id names; the server stamps id and updated_at.</summary>
     private JsonObject UpsertPrinter(long shopId, long? deviceId, JsonObject row)
@@ -196,7 +197,7 @@ public sealed class State(Func<int> httpsPort)
     private JsonNode? RemovePrinter(Device device, JsonNode? input)
     {
         var id = input?["id"]?.GetValue<long>();
-        var printer = ShopPrinters(device).FirstOrDefault(p => p["id"]!.GetValue<long>() == id)
+        var printer = DevicePrinters(device).FirstOrDefault(p => p["id"]!.GetValue<long>() == id)
             ?? throw new TrpcError("NOT_FOUND", "No such printer", 404);
         _printers.Remove(printer);
         Push(ShopChannel(device.ShopId), "printer.updated", new JsonObject
@@ -278,7 +279,7 @@ public sealed class State(Func<int> httpsPort)
 
     public JsonObject AdminPrinter(JsonObject row)
     {
-        lock (_gate) return UpsertPrinter(row["restaurant_id"]?.GetValue<long>() ?? DefaultShop, null, row);
+        lock (_gate) return UpsertPrinter(row["restaurant_id"]?.GetValue<long>() ?? DefaultShop, row["device_id"]?.GetValue<long>(), row);
     }
 
     public long QueueSupport(JsonNode input)

@@ -148,9 +148,12 @@ public sealed class SupportAgent
     /// </summary>
     private void StartLive(JsonObject? args)
     {
-        var target = Target(args);
-        var maxEdge = args?["maxEdge"]?.GetValue<int>() ?? DefaultMaxEdge;
-        var maxBytes = args?["maxBytes"]?.GetValue<int>() ?? DefaultMaxBytes;
+        // The limits go with the screen, so a second live takes its own along with it.
+        var target = Target(args) with
+        {
+            MaxEdge = args?["maxEdge"]?.GetValue<int>() ?? DefaultMaxEdge,
+            MaxBytes = args?["maxBytes"]?.GetValue<int>() ?? DefaultMaxBytes,
+        };
         if (Interlocked.Exchange(ref _live, target) is not null) return;
         _ = Task.Run(async () =>
         {
@@ -159,7 +162,7 @@ public sealed class SupportAgent
                 while (_live is { } live)
                 {
                     live.Desktop?.SetConnected(true);
-                    var frame = await live.Source.Capture(maxEdge, maxBytes);
+                    var frame = await live.Source.Capture(live.MaxEdge, live.MaxBytes);
                     // A frame that could not be taken is skipped; the next one may be.
                     if (frame is not null && !await _api.SupportFrame(frame.Jpeg, frame.Width, frame.Height)) break;
                     await Task.Delay(FrameEvery);
@@ -206,5 +209,5 @@ public sealed class SupportAgent
         DateTimeOffset.TryParse(time, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var at)
         && at < DateTimeOffset.UtcNow;
 
-    private sealed record LiveTarget(IFrameSource Source, Func<IReadOnlyList<SupportInputEvent>, Task> Input, ISystemControl? Desktop);
+    private sealed record LiveTarget(IFrameSource Source, Func<IReadOnlyList<SupportInputEvent>, Task> Input, ISystemControl? Desktop, int MaxEdge = 0, int MaxBytes = 0);
 }
