@@ -1,3 +1,4 @@
+using Microsoft.VisualBasic;
 using Microsoft.Win32;
 using Windows.Devices.Bluetooth;
 using Windows.Devices.Enumeration;
@@ -33,15 +34,35 @@ internal static class Bluetooth
         return found;
     }
 
-    /// <summary>Windows asks for a PIN itself when the printer wants one.</summary>
+    /// <summary>
+    /// Custom pairing, because Windows shows a desktop program no prompt of its own: a confirm-only
+    /// request is accepted, and a PIN request asks the person for the PIN.
+    /// </summary>
     public static bool Pair(string address)
     {
         if (Normalise(address) is not { } mac) return false;
         using var device = BluetoothDevice.FromBluetoothAddressAsync(Convert.ToUInt64(mac.Replace(":", ""), 16)).AsTask().GetAwaiter().GetResult();
         if (device is null) return false;
         if (device.DeviceInformation.Pairing.IsPaired) return true;
-        var result = device.DeviceInformation.Pairing.PairAsync().AsTask().GetAwaiter().GetResult();
+        var custom = device.DeviceInformation.Pairing.Custom;
+        custom.PairingRequested += (_, request) =>
+        {
+            if (request.PairingKind == DevicePairingKinds.ConfirmOnly) request.Accept();
+            else if (AskPin(device.Name) is { Length: > 0 } pin) request.Accept(pin);
+        };
+        var result = custom.PairAsync(DevicePairingKinds.ConfirmOnly | DevicePairingKinds.ProvidePin).AsTask().GetAwaiter().GetResult();
         return result.Status is DevicePairingResultStatus.Paired or DevicePairingResultStatus.AlreadyPaired;
+    }
+
+    /// <summary>On a thread of its own, as the request comes on one that cannot show a window; empty when cancelled.</summary>
+    private static string AskPin(string name)
+    {
+        var pin = "";
+        var prompt = new Thread(() => pin = Interaction.InputBox($"The PIN for {name} (often 0000 or 1234):", "Pair a Bluetooth printer"));
+        prompt.SetApartmentState(ApartmentState.STA);
+        prompt.Start();
+        prompt.Join();
+        return pin.Trim();
     }
 
     /// <summary>

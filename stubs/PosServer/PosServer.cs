@@ -56,6 +56,8 @@ public sealed class PosServer : IAsyncDisposable
             return auth is null ? Results.StatusCode(403) : Results.Json(new JsonObject { ["auth"] = auth });
         });
         Admin.Map(app, state);
+        // The POS page the till shows once paired, as its web address is the server's own.
+        app.MapGet("/", () => Results.Content(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "pos.html")), "text/html"));
 
         await app.StartAsync();
         return server;
