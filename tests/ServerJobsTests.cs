@@ -69,8 +69,9 @@ public class ServerJobsTests
 
         await shop.Setup.Call("deletePrinter", new JsonObject { ["id"] = kitchen.Id });
         Assert.DoesNotContain(Rows(await stand.State(), "printers"), p => p["id"]!.GetValue<long>() == kitchen.ServerId);
-        // A pull already under way may bring it back once, until the server's delete event.
-        await Stand.Eventually(() => shop.Printers.All().Count == 1, "the delete to settle");
+        // A pull already under way may bring it back once; the next pull settles it.
+        await shop.Setup.Call("sync", null);
+        Assert.Single(shop.Printers.All());
 
         var state = (await shop.Setup.Call("unpair", null))!;
         Assert.False(state["paired"]!.GetValue<bool>());

@@ -118,12 +118,13 @@ public sealed class PrintAgent
             pusher.Connected += () =>
             {
                 _status = AgentStatus.Online;
-                Fire("Catch up", CatchUp);
+                Fire("Heartbeat", Beat);
             };
             pusher.Disconnected += () => _status = AgentStatus.Offline;
-            var handlers = new PusherClient.ChannelHandlers { Event = OnEvent };
-            pusher.Subscribe(_credentials.Channel, handlers);
-            pusher.Subscribe(_credentials.DeviceChannel, handlers);
+            // A job posted before the shop's channel is joined comes as no event, so the catch-up
+            // waits for the join.
+            pusher.Subscribe(_credentials.Channel, new PusherClient.ChannelHandlers { Event = OnEvent, Subscribed = () => Fire("Catch up", CatchUp) });
+            pusher.Subscribe(_credentials.DeviceChannel, new PusherClient.ChannelHandlers { Event = OnEvent });
             _pusher = pusher;
             pusher.Start();
         }
@@ -141,7 +142,6 @@ public sealed class PrintAgent
     /// <summary>What was missed while the connection was down.</summary>
     private async Task CatchUp()
     {
-        await Beat();
         await _queue.PullPending();
         await _queue.Drain();
         await _sync.Pull();
