@@ -1,7 +1,16 @@
+using System.Net;
+using System.Net.WebSockets;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
 using System.Text.Json.Nodes;
 using Fast.Core.Agent;
 using Fast.Core.Data;
+using Fast.Core.Net;
 using Fast.Core.Setup;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Logging;
 
 namespace Fast.Tests;
 
@@ -66,6 +75,16 @@ public class ServerJobsTests
         await shop.Setup.Call("setDefault", new JsonObject { ["id"] = local.Id });
         Assert.True(shop.Printers.GetById(local.Id)!.IsDefault);
         Assert.True(Rows(await stand.State(), "printers").Single(p => p["id"]!.GetValue<long>() == bar)["is_default"]!.GetValue<bool>());
+
+        // A delete the server turned away goes again with the next pull, not merged back.
+        await shop.Setup.Call("savePrinter", Shop.PrinterInput("Spare", 9102));
+        var spare = shop.Printers.All().Single(p => p.Name == "Spare");
+        shop.Credentials.SetApiBase(stand.Server.HttpBase + "/down");
+        await shop.Setup.Call("deletePrinter", new JsonObject { ["id"] = spare.Id });
+        shop.Credentials.SetApiBase(stand.Server.HttpBase);
+        await shop.Setup.Call("sync", null);
+        Assert.Equal(2, shop.Printers.All().Count);
+        Assert.DoesNotContain(Rows(await stand.State(), "printers"), p => p["id"]!.GetValue<long>() == spare.ServerId);
 
         await shop.Setup.Call("deletePrinter", new JsonObject { ["id"] = kitchen.Id });
         Assert.DoesNotContain(Rows(await stand.State(), "printers"), p => p["id"]!.GetValue<long>() == kitchen.ServerId);
@@ -135,6 +154,13 @@ public class ServerJobsTests
         using (var gone = new FakePrinter()) port = gone.Port;
         using var shop = await stand.Paired();
         var (serverId, _) = await PrinterOn(shop, port);
+
+        // A job whose markup the server cannot give ends FAILED on its last try, as a print would.
+        await shop.Queue.Offer(new PrintJobEvent { JobId = 999_999, PrinterId = serverId, Fetch = true });
+        shop.Jobs.SetOutcome(999_999, Fast.Core.Data.Job.Queued, JobQueue.MaxAttempts - 1, null, 0);
+        await shop.Queue.Drain();
+        Assert.Equal(Fast.Core.Data.Job.Failed, shop.Jobs.Get(999_999)!.Status);
+
         shop.Agent.Start();
         await Stand.Eventually(() => shop.Agent.Status == AgentStatus.Online, "the agent to connect");
 
@@ -161,5 +187,37 @@ public class ServerJobsTests
         await stand.Admin("/admin/revoke", new JsonObject { ["deviceId"] = shop.Credentials.DeviceId });
         await Stand.Eventually(() => shop.Agent.Status == AgentStatus.Unpaired, "the agent to notice");
         Assert.False(shop.Credentials.IsPaired);
+    }
+
+    [Fact]
+    public async Task AConfirmedConnectionThatDropsIsRetriedAfterTheShortestWait()
+    {
+        // A Pusher host that confirms each connection, then drops it without a close.
+        using var pem = X509Certificate2.CreateFromPemFile(
+            Path.Combine(AppContext.BaseDirectory, "tls", "localhost.pem"), Path.Combine(AppContext.BaseDirectory, "localhost.key"));
+        var builder = WebApplication.CreateSlimBuilder();
+        builder.Logging.SetMinimumLevel(LogLevel.Warning);
+        builder.WebHost.ConfigureKestrel(kestrel => kestrel.Listen(IPAddress.Loopback, 0, listen => listen.UseHttps(pem)));
+        await using var host = builder.Build();
+        var arrivals = new List<DateTime>();
+        host.UseWebSockets();
+        host.Map("/app/{key}", async (HttpContext http) =>
+        {
+            using var socket = await http.WebSockets.AcceptWebSocketAsync();
+            lock (arrivals) arrivals.Add(DateTime.UtcNow);
+            var established = """{"event":"pusher:connection_established","data":"{\"socket_id\":\"1.1\"}"}""";
+            await socket.SendAsync(Encoding.UTF8.GetBytes(established), WebSocketMessageType.Text, true, CancellationToken.None);
+            await Task.Delay(200);
+            http.Abort();
+        });
+        await host.StartAsync();
+        var port = new Uri(host.Urls.Single()).Port;
+
+        await using var pusher = new PusherClient("key", "", (_, _) => Task.FromResult(""), $"localhost:{port}");
+        pusher.Start();
+
+        // Each drop waits one second, where a connection never confirmed would wait 2, then 4.
+        await Stand.Eventually(() => { lock (arrivals) return arrivals.Count >= 3; }, "two reconnects");
+        Assert.True(arrivals[2] - arrivals[0] < TimeSpan.FromSeconds(4), $"{arrivals[2] - arrivals[0]}");
     }
 }

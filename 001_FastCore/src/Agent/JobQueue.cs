@@ -164,8 +164,10 @@ public sealed class JobQueue
         }
         catch (Exception error)
         {
-            // Unlike Finish, this reports nothing to the server.
-            RetryLater(job, Log.Describe(error));
+            // Unlike Finish, a retry here reports nothing to the server; the last allowed try
+            // still ends the job FAILED through Finish.
+            if (job.Attempts + 1 >= MaxAttempts) await Finish(job, false, Log.Describe(error));
+            else RetryLater(job, Log.Describe(error));
             return null;
         }
     }

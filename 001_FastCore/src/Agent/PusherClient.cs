@@ -141,6 +141,9 @@ public sealed class PusherClient : System.IAsyncDisposable
             catch (System.Exception ex) when (!_stop.IsCancellationRequested)
             {
                 Log.Warn(Tag, "Connection lost", ex);
+                // A connection the server confirmed before it dropped still reached it; the
+                // socket id is only set once connection_established arrives.
+                reachedServer = _socketId is not null;
             }
 
             // Until the next connection_established, IsConnected is false and Join does nothing.

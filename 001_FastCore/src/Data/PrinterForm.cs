@@ -28,7 +28,7 @@ public static partial class PrinterForm
         switch (transport)
         {
             case ConnectionType.WIFI:
-                if (!Wifi().IsMatch(value) || !OctetsInRange(value))
+                if (!Wifi().IsMatch(value) || !OctetsInRange(value) || !PortInRange(value))
                 {
                     return "Use 192.168.1.50 or 192.168.1.50:9100";
                 }
@@ -106,11 +106,9 @@ public static partial class PrinterForm
         {
             if (address.StartsWith("spool:", StringComparison.OrdinalIgnoreCase))
             {
-                // Only the "spool:" prefix is normalised; existing USB ids are kept and 0 fills
-                // only the ones that are unset.
+                // Only the "spool:" prefix is normalised; existing USB ids are kept and unset ones
+                // stay unset.
                 address = "spool:" + address["spool:".Length..].Trim();
-                vendor ??= 0;
-                product ??= 0;
             }
             else if (VendorProduct().IsMatch(address))
             {
@@ -145,4 +143,8 @@ public static partial class PrinterForm
 
     private static bool OctetsInRange(string value) =>
         value.Split(':')[0].Split('.').All(octet => int.Parse(octet) <= 255);
+
+    /// <summary>A port, when one is given, is one a printer can listen on: 1 to 65535.</summary>
+    private static bool PortInRange(string value) =>
+        value.Split(':') is not [_, var port] || int.Parse(port) is >= 1 and <= 65535;
 }

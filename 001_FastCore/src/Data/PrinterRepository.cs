@@ -107,6 +107,28 @@ public sealed class PrinterRepository
     Changed?.Invoke();
   }
 
+  /// <summary>Server ids of printers deleted here whose delete has not reached the server yet.</summary>
+  public IReadOnlyList<long> PendingDeletes()
+  {
+    lock (_gate)
+    {
+      return _model.PendingDeletes.ToList();
+    }
+  }
+
+  public void SetPendingDelete(long serverId, bool pending)
+  {
+    lock (_gate)
+    {
+      _model.PendingDeletes.Remove(serverId);
+      if (pending)
+      {
+        _model.PendingDeletes.Add(serverId);
+      }
+      _file.Save(_model);
+    }
+  }
+
   public void SetDefault(long id)
   {
     lock (_gate)
@@ -129,6 +151,8 @@ public sealed class PrinterRepository
       {
         _model.Printers[i] = _model.Printers[i] with { ServerId = null, Dirty = true };
       }
+      // The ids belong to the company being left.
+      _model.PendingDeletes.Clear();
       _file.Save(_model);
     }
     Changed?.Invoke();
@@ -147,5 +171,7 @@ public sealed class PrinterRepository
     public long NextId { get; set; } = 1;
 
     public List<Printer> Printers { get; set; } = new();
+
+    public List<long> PendingDeletes { get; set; } = new();
   }
 }

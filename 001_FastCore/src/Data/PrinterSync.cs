@@ -48,7 +48,9 @@ public sealed class PrinterSync
     await _lock.WaitAsync();
     try
     {
-      return await Push(stored);
+      // A pull that held the lock meanwhile may have pushed the row and given it a server id, so
+      // it is read again rather than pushed a second time as a new printer.
+      return await Push(_repository.GetById(id) ?? stored);
     }
     finally
     {
@@ -71,6 +73,8 @@ public sealed class PrinterSync
     catch (Exception error)
     {
       Log.Warn(Tag, "Delete did not reach the server", error);
+      // Kept so the next Pull sends it again instead of merging the printer back in.
+      _repository.SetPendingDelete(printer.ServerId!.Value, true);
     }
   }
 
@@ -122,6 +126,19 @@ public sealed class PrinterSync
       {
         await Push(printer);
       }
+      // Deletes that did not reach the server go again, and their rows are not merged back.
+      foreach (var serverId in _repository.PendingDeletes())
+      {
+        try
+        {
+          await _api.RemovePrinter(serverId);
+          _repository.SetPendingDelete(serverId, false);
+        }
+        catch (Exception error)
+        {
+          Log.Warn(Tag, "Delete did not reach the server", error);
+        }
+      }
 
       IReadOnlyList<ServerPrinter> rows;
       try
@@ -134,7 +151,8 @@ public sealed class PrinterSync
         return false;
       }
 
-      foreach (var row in rows)
+      var deleted = _repository.PendingDeletes();
+      foreach (var row in rows.Where(r => !deleted.Contains(r.Id)))
       {
         Merge(row);
       }

@@ -124,7 +124,8 @@ public static partial class RawEscPos
             }
         }
 
-        // Reset so nothing leaks into the next job.
+        // Reset so nothing leaks into the next job, Font B and its spacing included.
+        BackToFontA();
         output.Write(SizeNormal);
         output.Write(BoldOff);
         output.Write(UnderlineOff);

@@ -22,6 +22,8 @@ public static class Log
     private static readonly BlockingCollection<string> Queue = new(new ConcurrentQueue<string>(), 10_000);
     private static string? _directory;
     private static Task? _writer;
+    /// <summary>Lines queued or still being written; the queue alone is empty while the last one is written.</summary>
+    private static int _pending;
 
     public static event Action<string>? Line;
 
@@ -60,7 +62,7 @@ public static class Log
     public static void Flush(TimeSpan timeout)
     {
         var deadline = DateTime.UtcNow + timeout;
-        while (Queue.Count > 0 && DateTime.UtcNow < deadline) Thread.Sleep(20);
+        while (Volatile.Read(ref _pending) > 0 && DateTime.UtcNow < deadline) Thread.Sleep(20);
     }
 
     private static void Write(string level, string tag, string message)
@@ -69,7 +71,8 @@ public static class Log
         // Subscribers run on the calling thread and see the line even when the queue then drops
         // it.
         Line?.Invoke(line);
-        Queue.TryAdd(line); // Full: drop the line rather than block the caller.
+        Interlocked.Increment(ref _pending);
+        if (!Queue.TryAdd(line)) Interlocked.Decrement(ref _pending); // Full: drop the line rather than block the caller.
     }
 
     private static void Drain()
@@ -77,9 +80,12 @@ public static class Log
         foreach (var line in Queue.GetConsumingEnumerable())
         {
             // Lines taken before Init are discarded, not kept for later.
-            if (_directory is null) continue;
-            try { File.AppendAllText(CurrentFile, line + Environment.NewLine, Encoding.UTF8); }
-            catch { /* A failed write drops the line. */ }
+            if (_directory is not null)
+            {
+                try { File.AppendAllText(CurrentFile, line + Environment.NewLine, Encoding.UTF8); }
+                catch { /* A failed write drops the line. */ }
+            }
+            Interlocked.Decrement(ref _pending);
         }
     }
 
