@@ -56,7 +56,8 @@ internal static class Install
         }
 
         // Read before CreateSubKey below, which would make the key exist on every run.
-        var firstRun = Registry.CurrentUser.OpenSubKey(UninstallKey) == null;
+        bool firstRun;
+        using (var existing = Registry.CurrentUser.OpenSubKey(UninstallKey)) firstRun = existing == null;
         try
         {
             using (var key = Registry.CurrentUser.CreateSubKey(UninstallKey)!)

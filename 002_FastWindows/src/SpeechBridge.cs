@@ -26,6 +26,10 @@ internal sealed class SpeechBridge
     /// Id of the newest start; a stop or abort carrying any other id is ignored.
     /// </summary>
     private long _id;
+    /// <summary>
+    /// Set by a stop or abort for the newest start that came before its recognition began.
+    /// </summary>
+    private bool _halted;
 
     public SpeechBridge(Action<JsonObject> send) => this.send = send;
 
@@ -39,6 +43,8 @@ internal sealed class SpeechBridge
                 await this.Start(id, message["lang"]?.GetValue<string>() ?? "");
                 break;
             case "stop":
+                // Before recognition has begun there is nothing to stop yet; Start ends the session.
+                if (id == this._id) this._halted = this._recognizer is null;
                 if (id == this._id && this._recognizer is { } active)
                 {
                     // If stopping fails, the pending recognition is cancelled instead, so the
@@ -50,6 +56,7 @@ internal sealed class SpeechBridge
             case "abort":
                 // Cancelling makes the awaited result throw OperationCanceledException, so no
                 // final is sent, only end.
+                if (id == this._id) this._halted = this._listening is null;
                 if (id == this._id && this._listening is { } pending) pending.Cancel();
                 break;
         }
@@ -62,6 +69,7 @@ internal sealed class SpeechBridge
         // Claimed before any await, so a superseded session's finally block sees a different id
         // and leaves the newer session's fields alone.
         this._id = id;
+        this._halted = false;
         SpeechRecognizer? recognizer = null;
         try
         {
@@ -86,6 +94,9 @@ internal sealed class SpeechBridge
                 this.Emit(id, "error", error: "language-not-supported");
                 return;
             }
+            // A stop, an abort or a newer start that came while the constraints compiled ends
+            // this session before it listens.
+            if (this._halted || this._id != id) return;
 
             this._recognizer = recognizer;
             this.Emit(id, "start");

@@ -217,6 +217,9 @@ internal sealed class SerialCallerIdReader : ICallerIdSource
       }
       catch (TimeoutException) { }
 
+      // The shared stream is ticked here too, as in the modem loop, so a call it holds is not
+      // left waiting while the Comet is read.
+      _stream.Tick();
       bytes.Tick();
     }
   }
