@@ -202,7 +202,7 @@ public sealed class JobQueue
         }
         // The outcome is stored before the ack, so an ack that does not land is sent again by
         // FlushAcks on the next drain.
-        jobs.SetOutcome(job.JobId, ok ? "PRINTED" : "FAILED", attempts, message, 0);
+        jobs.SetOutcome(job.JobId, ok ? Job.Printed : Job.Failed, attempts, message, 0);
         Finished?.Invoke(job, ok, message);
         await ReportAck(job.JobId, ok, message);
     }
@@ -212,7 +212,7 @@ public sealed class JobQueue
     private void RetryLater(Job job, string message)
     {
         long delay = BackoffMs[Math.Min(job.Attempts, BackoffMs.Length - 1)];
-        jobs.SetOutcome(job.JobId, "QUEUED", job.Attempts + 1, message, Now() + delay);
+        jobs.SetOutcome(job.JobId, Job.Queued, job.Attempts + 1, message, Now() + delay);
         // This never blocks: with one slot and DropOldest, only the latest delay waits for the
         // reader.
         _retryDue.Writer.TryWrite(delay);
@@ -238,7 +238,7 @@ public sealed class JobQueue
     {
         // Any status other than PRINTED is reported as not printed.
         foreach (var job in jobs.Unacked())
-            await ReportAck(job.JobId, job.Status == "PRINTED", job.LastError);
+            await ReportAck(job.JobId, job.Status == Job.Printed, job.LastError);
     }
 
     private static long Now() => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();

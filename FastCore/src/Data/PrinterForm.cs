@@ -91,7 +91,7 @@ public static partial class PrinterForm
         var address = printer.Address.Trim();
         if (printer.Transport == ConnectionType.WIFI && !address.Contains(':'))
         {
-            address += ":9100";
+            address += ":" + Printer.DefaultTcpPort;
         }
 
         if (printer.Transport == ConnectionType.BLUETOOTH)
@@ -104,11 +104,11 @@ public static partial class PrinterForm
         int? product = printer.UsbProductId;
         if (printer.Transport == ConnectionType.USB)
         {
-            if (address.StartsWith("spool:", StringComparison.OrdinalIgnoreCase))
+            if (address.StartsWith(Printer.SpoolPrefix, StringComparison.OrdinalIgnoreCase))
             {
                 // Only the "spool:" prefix is normalised; existing USB ids are kept and unset ones
                 // stay unset.
-                address = "spool:" + address["spool:".Length..].Trim();
+                address = Printer.SpoolPrefix + address[Printer.SpoolPrefix.Length..].Trim();
             }
             else if (VendorProduct().IsMatch(address))
             {
@@ -138,8 +138,8 @@ public static partial class PrinterForm
 
     private static bool IsUsbAddress(string value) =>
         VendorProduct().IsMatch(value) ||
-        (value.StartsWith("spool:", StringComparison.OrdinalIgnoreCase) &&
-         value["spool:".Length..].Trim().Length > 0);
+        (value.StartsWith(Printer.SpoolPrefix, StringComparison.OrdinalIgnoreCase) &&
+         value[Printer.SpoolPrefix.Length..].Trim().Length > 0);
 
     private static bool OctetsInRange(string value) =>
         value.Split(':')[0].Split('.').All(octet => int.Parse(octet) <= 255);

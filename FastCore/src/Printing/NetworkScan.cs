@@ -10,7 +10,7 @@ namespace Fast.Core.Printing;
 /// </summary>
 public static class NetworkScan
 {
-    public static async Task<IReadOnlyList<DiscoveredDevice>> Run(int port = 9100, int timeoutMs = 400,
+    public static async Task<IReadOnlyList<DiscoveredDevice>> Run(int port = Printer.DefaultTcpPort, int timeoutMs = 400,
         IProgress<(int, int)>? progress = null, CancellationToken cancellation = default)
     {
         // Every subnet is scanned as .1 to .254, so at most 3 × 254 = 762 addresses.

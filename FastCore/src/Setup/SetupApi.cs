@@ -346,7 +346,7 @@ public sealed class SetupApi
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
 
         var found = transport == ConnectionType.WIFI
-            ? await NetworkScan.Run(9100, 400, null, timeout.Token)
+            ? await NetworkScan.Run(Printer.DefaultTcpPort, 400, null, timeout.Token)
             : await _platform.Scan(transport, timeout.Token);
 
         var known = _printers.All().Select(p => p.HardwareKey).ToHashSet();

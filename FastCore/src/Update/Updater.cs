@@ -66,7 +66,7 @@ public sealed class Updater
         _arch = arch ?? RuntimeInformation.RuntimeIdentifier;
         _currentVersion = currentVersion ?? AppInfo.Version;
         // The key the release files must be signed with.
-        _publicKey = publicKey ?? "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEbSs/C/djH0zA+Nr8kuA5X7FIShJh0q4qoWbu/5qdE7TqctX5CeO0VEavWZo2MuWdt+0Tz7KTNho2zT9kquuwig==";
+        _publicKey = publicKey ?? UpdateKey.PublicKey;
         _manifestUrl = manifestUrl;
         _clock = clock ?? (() => DateTimeOffset.UtcNow);
         _startedAt = _clock();
