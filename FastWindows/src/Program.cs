@@ -30,15 +30,15 @@ internal static class Program
         using var instanceLock = new Mutex(initiallyOwned: false, InstanceName);
         // Uninstall and the watchdog are handled before any Acquire, so they run even while
         // another copy holds the lock.
-        if (args.Contains("--uninstall")) return Uninstall(instanceLock);
+        if (args.Contains(Install.UninstallFlag)) return Uninstall(instanceLock);
 
-        if (args.Contains("--watchdog")) return Recovery.Watch(instanceLock);
+        if (args.Contains(Recovery.WatchdogFlag)) return Recovery.Watch(instanceLock);
 
-        var restart = args.Contains("--restarted");
+        var restart = args.Contains(Recovery.RestartFlag);
         // A restart waits up to 60 s for the crashed or killed copy to let go of the lock. An
         // update waits 20 s for the copy it replaces. A plain start does not wait at all and
         // defers to the copy already running.
-        var wait = restart ? RestartWait : args.Contains("--updated") ? TakeOverWait : TimeSpan.Zero;
+        var wait = restart ? RestartWait : args.Contains(Install.TakeOverFlag) ? TakeOverWait : TimeSpan.Zero;
         if (!Acquire(instanceLock, wait))
         {
             // Only clicking the icon can ask for the window to come back to the front. Restarting must not, or

@@ -78,7 +78,7 @@ internal sealed class WindowsPlatform : IPlatform
                      // entry in NotPrinters is left out.
                      Type = ConnectionType.USB,
                      Name = name,
-                     Identifier = "spool:" + name, // tell the picker to use the spooler
+                     Identifier = Printer.SpoolPrefix + name, // tell the picker to use the spooler
                      Detail = "Installed in Windows",
 
                      // The only thing to go on here, since the queue exposes no model name.

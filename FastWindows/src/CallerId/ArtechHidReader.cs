@@ -78,7 +78,7 @@ internal sealed class ArtechHidReader : ICallerIdSource {
 
     private static List<Hid.Device> Scan() {
         try {
-            return Hid.Find(0xC5CB).Where(d => d.InputLength > 8 && d.OutputLength >= 5).ToList();
+            return Hid.Find(ArtechReports.VendorId).Where(d => d.InputLength > ArtechReports.DataIndex && d.OutputLength >= 5).ToList();
         }
         catch (Exception e) {
             Log.Warn(Tag, "HID scan failed", e);
@@ -134,8 +134,8 @@ internal sealed class ArtechHidReader : ICallerIdSource {
                             Log.Warn(Tag, $"{label}: unexpected report layout, first byte {report[0]:x2}");
                         }
                         // Each distinct type byte is logged once per open reader.
-                        if (unexpected.Add(report[1])) {
-                            Log.Info(Tag, $"{label}: reports of type {report[1]:x2}");
+                        if (unexpected.Add(report[ArtechReports.TypeIndex])) {
+                            Log.Info(Tag, $"{label}: reports of type {report[ArtechReports.TypeIndex]:x2}");
                         }
                     }
                 }

@@ -16,6 +16,8 @@ namespace Fast.Windows.CallerId;
 internal sealed class EthernetLinkReader : ICallerIdSource {
     private readonly AppSettings _config;
     private const string Tag = "CallerIdEthernet";
+    /// <summary>The port the unit sends its records to.</summary>
+    private const int Port = 3520;
 
     private readonly CallerIdStream _stream;
     /// <summary>
@@ -66,7 +68,7 @@ internal sealed class EthernetLinkReader : ICallerIdSource {
                 catch (SocketException e) {
                     if (!_warnedBind) {
                         _warnedBind = true;
-                        Log.Warn(Tag, $"Could not listen on UDP {3520}", e);
+                        Log.Warn(Tag, $"Could not listen on UDP {Port}", e);
                     }
 
                     // Retry less often while something else holds the port.
@@ -99,11 +101,11 @@ internal sealed class EthernetLinkReader : ICallerIdSource {
         socket.EnableBroadcast = true;
 
         // Throws SocketException when the port is taken, which Run turns into a backoff.
-        socket.Client.Bind(new IPEndPoint(IPAddress.Any, 3520));
+        socket.Client.Bind(new IPEndPoint(IPAddress.Any, Port));
 
         // Bound; a later bind failure is worth warning about again.
         _warnedBind = false;
-        Log.Info(Tag, $"Listening for Caller ID on UDP {3520}");
+        Log.Info(Tag, $"Listening for Caller ID on UDP {Port}");
 
         while (!cancellation.IsCancellationRequested && _config.CallerIdEnabled) {
             // A fresh linked source each pass, so the 5-second timeout restarts for every receive

@@ -153,7 +153,7 @@ internal sealed class SerialCallerIdReader : ICallerIdSource
 
     var comet = comets.Contains(name);
     // A Comet is read at 1200 baud and everything else at 9600.
-    using var port = Configure(new SerialPort(name), ReadTimeoutMs, comet ? 1_200 : 9_600);
+    using var port = Configure(new SerialPort(name), ReadTimeoutMs, comet ? 1_200 : SerialCallerId.BaudRate);
     port.Open();
     _device = name;
     Log.Info(Tag, "Reading Caller ID on " + name + (comet ? " (CTI Comet USB)" : ""));
@@ -286,7 +286,7 @@ internal sealed class SerialCallerIdReader : ICallerIdSource
     return false;
   }
 
-  private static SerialPort Configure(SerialPort port, int readTimeoutMs, int baudRate = 9_600)
+  private static SerialPort Configure(SerialPort port, int readTimeoutMs, int baudRate = SerialCallerId.BaudRate)
   {
     port.BaudRate = baudRate;
     port.DataBits = 8;
