@@ -46,7 +46,7 @@ internal sealed class SupportBanner : Form
     /// </summary>
     private void PlaceAcrossTop()
     {
-        var area = System.Windows.Forms.Screen.PrimaryScreen?.Bounds
+        var area = Screen.PrimaryScreen?.Bounds
             ?? new Rectangle(0, 0, 1280, 800);
         this.Width = area.Width;
         this.Location = new Point(area.X, area.Y);

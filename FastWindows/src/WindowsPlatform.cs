@@ -6,6 +6,7 @@ using Fast.Core.Printing;
 using Fast.Core.Setup;
 using Fast.Core.Update;
 using Fast.Core.Util;
+using Fast.Windows.CallerId;
 
 namespace Fast.Windows;
 
@@ -188,7 +189,7 @@ internal sealed class WindowsPlatform : IPlatform
 
     /// <inheritdoc />
     public IReadOnlyList<SerialPortInfo> SerialPorts() =>
-        [.. Windows.CallerId.SerialCallerIdReader.Ports().Where(p => !SerialCallerId.IsBluetooth(p))];
+        [.. SerialCallerIdReader.Ports().Where(p => !SerialCallerId.IsBluetooth(p))];
 
     /// <inheritdoc />
     public string? CallerIdDevice => _callerIdDevice();

@@ -7,5 +7,5 @@ public interface ICallerIdSource
 {
     bool Attached { get; }
 
-    System.Threading.Tasks.Task Run(System.Threading.CancellationToken cancellation);
+    Task Run(CancellationToken cancellation);
 }

@@ -15,16 +15,16 @@ namespace Fast.Core.Agent;
 // Connects to Pusher over a WebSocket the way a browser client does: key and
 // cluster, or a self-hosted host. Private channels are authorised through a
 // callback before they are subscribed.
-public sealed class PusherClient : System.IAsyncDisposable
+public sealed class PusherClient : IAsyncDisposable
 {
     /// <summary>
     /// Callbacks for one channel. Event receives the event name and its data as a JSON string.
     /// </summary>
     public sealed class ChannelHandlers
     {
-        public System.Action? Subscribed { get; init; }
-        public System.Action<string>? SubscriptionError { get; init; }
-        public System.Action<string, string>? Event { get; init; }
+        public Action? Subscribed { get; init; }
+        public Action<string>? SubscriptionError { get; init; }
+        public Action<string, string>? Event { get; init; }
     }
 
     private const string Tag = "Pusher";
@@ -32,12 +32,12 @@ public sealed class PusherClient : System.IAsyncDisposable
     /// The watchdog checks every 5 seconds, so a missing pong aborts the socket 30 to 35 seconds
     /// after the ping.
     /// </summary>
-    private static readonly System.TimeSpan PongTimeout = System.TimeSpan.FromSeconds(30);
-    private static readonly System.TimeSpan MaxBackoff = System.TimeSpan.FromSeconds(30);
+    private static readonly TimeSpan PongTimeout = TimeSpan.FromSeconds(30);
+    private static readonly TimeSpan MaxBackoff = TimeSpan.FromSeconds(30);
 
     private readonly string _key;
     private readonly string _host;
-    private readonly System.Func<string, string, System.Threading.Tasks.Task<string>> _authorize;
+    private readonly Func<string, string, Task<string>> _authorize;
     private readonly Dictionary<string, ChannelHandlers> _channels = new();
     private readonly CancellationTokenSource _stop = new();
     private readonly SemaphoreSlim _sendLock = new(1, 1);
@@ -56,8 +56,8 @@ public sealed class PusherClient : System.IAsyncDisposable
     private long _lastHeardTicks;
     private long _pingSentTicks;
 
-    public event System.Action? Connected;
-    public event System.Action? Disconnected;
+    public event Action? Connected;
+    public event Action? Disconnected;
 
     /// <summary>
     /// Needs a socket id as well as an open socket. The id only arrives with
@@ -65,7 +65,7 @@ public sealed class PusherClient : System.IAsyncDisposable
     /// </summary>
     public bool IsConnected => _socket?.State == WebSocketState.Open && _socketId is not null;
 
-    public PusherClient(string key, string cluster, System.Func<string, string, System.Threading.Tasks.Task<string>> authorize, string? host = null)
+    public PusherClient(string key, string cluster, Func<string, string, Task<string>> authorize, string? host = null)
     {
         _key = key;
         // An explicit host wins over cluster. A blank cluster gives "ws-eu.pusher.com", and
@@ -95,10 +95,10 @@ public sealed class PusherClient : System.IAsyncDisposable
     public void Start()
     {
         // A second call keeps the loop that is already running.
-        _loop ??= System.Threading.Tasks.Task.Run(RunForever);
+        _loop ??= Task.Run(RunForever);
     }
 
-    public async System.Threading.Tasks.ValueTask DisposeAsync()
+    public async ValueTask DisposeAsync()
     {
         // Cancelled before closing, so the loop ends instead of reconnecting after the close.
         _stop.Cancel();
@@ -107,7 +107,7 @@ public sealed class PusherClient : System.IAsyncDisposable
         {
             if (_socket?.State == WebSocketState.Open)
             {
-                using var timeout = new CancellationTokenSource(System.TimeSpan.FromSeconds(2));
+                using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(2));
                 await _socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "bye", timeout.Token);
             }
         }
@@ -121,14 +121,14 @@ public sealed class PusherClient : System.IAsyncDisposable
         if (_loop is not null)
         {
             // Waits at most 2 seconds for the loop to finish.
-            await System.Threading.Tasks.Task.WhenAny(_loop, System.Threading.Tasks.Task.Delay(2000));
+            await Task.WhenAny(_loop, Task.Delay(2000));
         }
     }
 
-    private async System.Threading.Tasks.Task RunForever()
+    private async Task RunForever()
     {
         // With no confirmed connection, the delays run 2, 4, 8, 16 and then 30 seconds.
-        var backoff = System.TimeSpan.FromSeconds(1);
+        var backoff = TimeSpan.FromSeconds(1);
 
         while (!_stop.IsCancellationRequested)
         {
@@ -138,7 +138,7 @@ public sealed class PusherClient : System.IAsyncDisposable
             {
                 reachedServer = await RunOnce();
             }
-            catch (System.Exception ex) when (!_stop.IsCancellationRequested)
+            catch (Exception ex) when (!_stop.IsCancellationRequested)
             {
                 Log.Warn(Tag, "Connection lost", ex);
                 // A connection the server confirmed before it dropped still reached it; the
@@ -160,13 +160,13 @@ public sealed class PusherClient : System.IAsyncDisposable
             // A connection the server confirmed starts the backoff over; one
             // that never got that far waits twice as long each time, up to
             // MaxBackoff.
-            backoff = reachedServer ? System.TimeSpan.FromSeconds(1) : System.TimeSpan.FromTicks(System.Math.Min(backoff.Ticks * 2, MaxBackoff.Ticks));
+            backoff = reachedServer ? TimeSpan.FromSeconds(1) : TimeSpan.FromTicks(Math.Min(backoff.Ticks * 2, MaxBackoff.Ticks));
 
             try
             {
-                await System.Threading.Tasks.Task.Delay(backoff, _stop.Token);
+                await Task.Delay(backoff, _stop.Token);
             }
-            catch (System.OperationCanceledException)
+            catch (OperationCanceledException)
             {
                 return;
             }
@@ -176,7 +176,7 @@ public sealed class PusherClient : System.IAsyncDisposable
     // A connection can look open while nothing reaches the other end. A ping is
     // sent when the wire has been quiet and the socket is aborted if no answer
     // comes, which makes ReceiveAsync below fail and the loop reconnect.
-    private async System.Threading.Tasks.Task<bool> RunOnce()
+    private async Task<bool> RunOnce()
     {
         using var socket = new ClientWebSocket();
 
@@ -200,15 +200,15 @@ public sealed class PusherClient : System.IAsyncDisposable
 
         // Reset for each new socket, so a ping left from the last connection cannot abort this
         // one.
-        Interlocked.Exchange(ref _lastHeardTicks, System.DateTime.UtcNow.Ticks);
+        Interlocked.Exchange(ref _lastHeardTicks, DateTime.UtcNow.Ticks);
         Interlocked.Exchange(ref _pingSentTicks, 0);
 
         // Frames longer than the buffer are collected in message until EndOfMessage.
         var buffer = new byte[16384];
-        var message = new System.IO.MemoryStream();
+        var message = new MemoryStream();
 
         using var watching = CancellationTokenSource.CreateLinkedTokenSource(_stop.Token);
-        var watchdog = System.Threading.Tasks.Task.Run(() => Watch(socket, watching.Token));
+        var watchdog = Task.Run(() => Watch(socket, watching.Token));
 
         try
         {
@@ -236,7 +236,7 @@ public sealed class PusherClient : System.IAsyncDisposable
                 message.SetLength(0);
 
                 // Any frame at all proves the link is alive.
-                Interlocked.Exchange(ref _lastHeardTicks, System.DateTime.UtcNow.Ticks);
+                Interlocked.Exchange(ref _lastHeardTicks, DateTime.UtcNow.Ticks);
                 Interlocked.Exchange(ref _pingSentTicks, 0);
 
                 // Handle runs inside the receive loop, so no frame is read until it returns. This
@@ -254,28 +254,28 @@ public sealed class PusherClient : System.IAsyncDisposable
             watching.Cancel();
 
             // The watchdog is given at most a second to notice the cancellation.
-            await System.Threading.Tasks.Task.WhenAny(watchdog, System.Threading.Tasks.Task.Delay(1000));
+            await Task.WhenAny(watchdog, Task.Delay(1000));
         }
     }
 
     // Watches a connection that looks open but says nothing. A ping is only sent
     // after the wire has been quiet for the activity timeout.
-    private async System.Threading.Tasks.Task Watch(ClientWebSocket socket, CancellationToken cancellation)
+    private async Task Watch(ClientWebSocket socket, CancellationToken cancellation)
     {
         while (!cancellation.IsCancellationRequested && socket.State == WebSocketState.Open)
-    {
+        {
             try
             {
                 // Silence is measured in 5-second steps, so a ping goes out up to 5 seconds after
                 // the timeout.
-                await System.Threading.Tasks.Task.Delay(System.TimeSpan.FromSeconds(5), cancellation);
+                await Task.Delay(TimeSpan.FromSeconds(5), cancellation);
             }
-            catch (System.OperationCanceledException)
+            catch (OperationCanceledException)
             {
                 return;
             }
 
-            var now = System.DateTime.UtcNow.Ticks;
+            var now = DateTime.UtcNow.Ticks;
             var sent = Interlocked.Read(ref _pingSentTicks);
 
             if (sent != 0)
@@ -307,7 +307,7 @@ public sealed class PusherClient : System.IAsyncDisposable
                     ["data"] = new JsonObject()
                 });
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 Log.Warn(Tag, "Ping failed", ex);
                 // A failed ping is treated like a missing pong.
@@ -320,7 +320,7 @@ public sealed class PusherClient : System.IAsyncDisposable
     // Returns whether the server has confirmed the connection. Pusher refuses a
     // bad key by a frame rather than by dropping the socket, so reaching it over
     // TCP proves nothing.
-    private async System.Threading.Tasks.Task<bool> Handle(string text)
+    private async Task<bool> Handle(string text)
     {
         JsonObject? frame;
 
@@ -361,7 +361,7 @@ public sealed class PusherClient : System.IAsyncDisposable
                 {
                     // For example, 300 becomes 120 and 60 stays 60. Zero or a missing value keeps
                     // the previous timeout.
-                    _activityTimeout = System.TimeSpan.FromSeconds(System.Math.Min(timeout.Value, 120));
+                    _activityTimeout = TimeSpan.FromSeconds(Math.Min(timeout.Value, 120));
                 }
 
                 Log.Info(Tag, "Connected");
@@ -377,10 +377,10 @@ public sealed class PusherClient : System.IAsyncDisposable
                 }
 
                 // Rejoin whatever was subscribed before this happened.
-                foreach (var (name0, handlers0) in joined)
+                foreach (var (joinedChannel, joinedHandlers) in joined)
                 {
                     // Channels are joined one after another, in dictionary order.
-                    await Join(name0, handlers0);
+                    await Join(joinedChannel, joinedHandlers);
                 }
 
                 return true;
@@ -406,7 +406,7 @@ public sealed class PusherClient : System.IAsyncDisposable
                 {
                     // This also stops reading for that long. Stop cancels it, and the resulting
                     // exception ends the attempt.
-                    await System.Threading.Tasks.Task.Delay(MaxBackoff, _stop.Token);
+                    await Task.Delay(MaxBackoff, _stop.Token);
                 }
 
                 return false;
@@ -423,14 +423,14 @@ public sealed class PusherClient : System.IAsyncDisposable
             default:
                 // Anything else is an application event on a channel somebody
                 // subscribed to. The rest of Pusher's own vocabulary is ignored.
-                if (channel is not null && !name.StartsWith("pusher", System.StringComparison.Ordinal) && Handlers(channel) is { } handlers)
+                if (channel is not null && !name.StartsWith("pusher", StringComparison.Ordinal) && Handlers(channel) is { } handlers)
                 {
                     // A throwing handler is logged so it cannot end the connection.
                     try
                     {
                         handlers.Event?.Invoke(name, data);
                     }
-                    catch (System.Exception ex)
+                    catch (Exception ex)
                     {
                         Log.Error(Tag, $"Handler for {name} failed", ex);
                     }
@@ -441,7 +441,7 @@ public sealed class PusherClient : System.IAsyncDisposable
 
     // A private channel needs a signature from the authorise callback before the
     // server lets this connection subscribe to it.
-    private async System.Threading.Tasks.Task Join(string channel, ChannelHandlers handlers)
+    private async Task Join(string channel, ChannelHandlers handlers)
     {
         // Read once, because a reconnect can clear or replace it during the awaits below.
         var socketId = _socketId;
@@ -462,7 +462,7 @@ public sealed class PusherClient : System.IAsyncDisposable
                 ["data"] = new JsonObject { ["channel"] = channel, ["auth"] = auth }
             });
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             Log.Warn(Tag, $"Could not join {channel}", ex);
             // Authorise failures and send failures both reach SubscriptionError.
@@ -478,7 +478,7 @@ public sealed class PusherClient : System.IAsyncDisposable
         }
     }
 
-    private async System.Threading.Tasks.Task Send(JsonObject frame)
+    private async Task Send(JsonObject frame)
     {
         var socket = _socket;
 

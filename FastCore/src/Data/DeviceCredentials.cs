@@ -42,7 +42,7 @@ public sealed class DeviceCredentials
         string.IsNullOrWhiteSpace(_model.PusherAuthPath) ? DefaultAuthPath : _model.PusherAuthPath;
 
     /// <summary>The API base the till talks to.</summary>
-    public string ApiBase => DeviceCredentials.NormaliseBase(_model.ApiBase);
+    public string ApiBase => NormaliseBase(_model.ApiBase);
 
     /// <summary>A second, per-device channel.</summary>
     public string DeviceChannel => DeviceId > 0 ? $"private-device{DeviceId}" : "";
@@ -68,7 +68,7 @@ public sealed class DeviceCredentials
             PusherCluster = result.PusherCluster ?? "",
             PusherHost = result.PusherHost ?? "",
             PusherAuthPath = string.IsNullOrWhiteSpace(result.PusherAuthPath) ? DefaultAuthPath : result.PusherAuthPath!,
-            ApiBase = DeviceCredentials.NormaliseBase(apiBase)
+            ApiBase = NormaliseBase(apiBase)
         };
         // The file is written before Changed fires, so the new pairing is already on disk even if
         // a handler throws.
@@ -98,7 +98,7 @@ public sealed class DeviceCredentials
 
     public void SetApiBase(string value)
     {
-        _model.ApiBase = DeviceCredentials.NormaliseBase(value);
+        _model.ApiBase = NormaliseBase(value);
         _file.Save(_model);
     }
 

@@ -45,7 +45,7 @@ public sealed record Job
     public long CreatedAt { get; init; }
 
     /// <summary>QUEUED | PRINTED | FAILED.</summary>
-    public string Status { get; init; } = Job.Queued;
+    public string Status { get; init; } = Queued;
 
     /// <summary>
     /// Reopen resets this to 0.

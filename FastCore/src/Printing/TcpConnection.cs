@@ -1,4 +1,5 @@
 using System.Net.Sockets;
+using Fast.Core.Data;
 
 namespace Fast.Core.Printing;
 
@@ -20,7 +21,7 @@ public sealed class TcpConnection : IPrinterConnection
     }
 
     /// <summary>Build a connection from a stored printer record.</summary>
-    public static TcpConnection For(Data.Printer printer)
+    public static TcpConnection For(Printer printer)
     {
         var ip = printer.Ip;
         // Whitespace-only addresses are rejected too; the port is passed through unchecked.

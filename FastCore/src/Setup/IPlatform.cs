@@ -1,16 +1,12 @@
-using System;
-using System.Collections.Generic;
-using System.Threading;
-using System.Threading.Tasks;
 using Fast.Core.Data;
 using Fast.Core.Printing;
 
 namespace Fast.Core.Setup;
 
-    /// <summary>
-    /// The platform services the setup screens depend on.
-    /// </summary>
-    public interface IPlatform
+/// <summary>
+/// The platform services the setup screens depend on.
+/// </summary>
+public interface IPlatform
 {
     Task<IReadOnlyList<DiscoveredDevice>> Scan(ConnectionType transport, CancellationToken cancellation);
 

@@ -134,7 +134,7 @@ public sealed class SetupApi
             ["lastHeartbeat"] = _agent.LastHeartbeat?.ToUnixTimeMilliseconds(),
         },
         ["printers"] = new JsonArray(_printers.All().Select(p => (JsonNode)PrinterJson(p)).ToArray()),
-        ["checklist"] = new JsonArray(Checklist().Select(item => JsonSerializer.SerializeToNode(item, Util.Json.Options)).ToArray()),
+        ["checklist"] = new JsonArray(Checklist().Select(item => JsonSerializer.SerializeToNode(item, Json.Options)).ToArray()),
         ["settings"] = new JsonObject
         {
             ["fullscreen"] = _settings.Fullscreen,
@@ -148,9 +148,9 @@ public sealed class SetupApi
         ["callerId"] = new JsonObject
         {
             ["device"] = _platform.CallerIdDevice,
-            ["ports"] = JsonSerializer.SerializeToNode(_platform.SerialPorts(), Util.Json.Options),
+            ["ports"] = JsonSerializer.SerializeToNode(_platform.SerialPorts(), Json.Options),
         },
-        ["update"] = JsonSerializer.SerializeToNode(_platform.Update, Util.Json.Options),
+        ["update"] = JsonSerializer.SerializeToNode(_platform.Update, Json.Options),
     };
 
     /// <summary>
@@ -357,7 +357,7 @@ public sealed class SetupApi
             .OrderByDescending(d => d.LikelyPrinter)
             .Select(d =>
             {
-                var node = JsonSerializer.SerializeToNode(d, Util.Json.Options)!.AsObject();
+                var node = JsonSerializer.SerializeToNode(d, Json.Options)!.AsObject();
                 // This counts as added only when HardwareKey has the form Type:identifier in lower
                 // case. For example, Type WIFI and "AB:CD" give "WIFI:ab:cd".
                 node["added"] = known.Contains($"{d.Type}:{d.Identifier.ToLowerInvariant()}");
@@ -427,7 +427,7 @@ public sealed class SetupApi
 
     private static JsonObject PrinterJson(Printer printer)
     {
-        var node = JsonSerializer.SerializeToNode(printer, Util.Json.Options)!.AsObject();
+        var node = JsonSerializer.SerializeToNode(printer, Json.Options)!.AsObject();
 
         // Written after serialising, so these keys hold the printer's own values whatever the
         // serializer options emit or name them.
@@ -449,7 +449,7 @@ public sealed class SetupApi
             var node = input?["printer"];
             return node == null
                 ? throw new SetupException("No printer in the request")
-                : JsonSerializer.Deserialize<Printer>(node.ToJsonString(), Util.Json.Options)
+                : JsonSerializer.Deserialize<Printer>(node.ToJsonString(), Json.Options)
                     ?? throw new SetupException("No printer in the request");
         }
         catch (JsonException)

@@ -1,3 +1,5 @@
+using Fast.Core.Net;
+
 namespace Fast.Core.Support;
 
 // Where the screens come from.
@@ -8,13 +10,13 @@ public interface IFrameSource
     /// <summary>
     /// Every capture is given both a maxEdge and a maxBytes limit for the frame.
     /// </summary>
-    System.Threading.Tasks.Task<ScreenFrame> Capture(int maxEdge, int maxBytes);
+    Task<ScreenFrame> Capture(int maxEdge, int maxBytes);
 }
 
 // A frame source that also takes input events for remote support.
 public interface ISystemControl : IFrameSource
 {
-    System.Threading.Tasks.Task Input(System.Collections.Generic.IReadOnlyList<Net.SupportInputEvent> events);
+    Task Input(IReadOnlyList<SupportInputEvent> events);
 
     // Whether a support connection is open at all.
     void SetConnected(bool connected);

@@ -7,12 +7,12 @@ public interface ISupportShell : IFrameSource
 {
     string? CurrentUrl { get; }
 
-    System.Threading.Tasks.Task Reload();
+    Task Reload();
 
-    System.Threading.Tasks.Task ClearCache();
+    Task ClearCache();
 
     // Tells the running page that a new version of it is out.
-    System.Threading.Tasks.Task ApplyPageUpdate();
+    Task ApplyPageUpdate();
 
-    System.Threading.Tasks.Task Input(System.Collections.Generic.IReadOnlyList<SupportInputEvent> events);
+    Task Input(IReadOnlyList<SupportInputEvent> events);
 }

@@ -5,8 +5,8 @@ namespace Fast.Core.Update;
 public interface IUpdateHost
 {
     // How long nobody has touched the POS for.
-    System.TimeSpan IdleFor { get; }
+    TimeSpan IdleFor { get; }
 
     // Puts the staged release in and relaunches.
-    System.Threading.Tasks.Task Apply(string stagedPath, string version);
+    Task Apply(string stagedPath, string version);
 }
