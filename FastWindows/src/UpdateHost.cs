@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Reflection;
 using Fast.Core.Update;
 using Fast.Core.Util;
@@ -56,7 +55,6 @@ internal sealed class UpdateHost : IUpdateHost
             }
         }
 
-        using var self = Process.GetCurrentProcess();
         Log.Info(Tag, $"Loaded {seen.Count} assemblies before the swap");
     }
 

@@ -25,7 +25,7 @@ public sealed class JobQueue
 
     private readonly JobLedger jobs;
     private readonly PrinterRepository printers;
-    private readonly PrintService printer;
+    private readonly PrintService printService;
     private readonly FastApi api;
     private readonly SemaphoreSlim _drainLock = new(1, 1);
 
@@ -34,11 +34,11 @@ public sealed class JobQueue
     private readonly Channel<long> _retryDue = Channel.CreateBounded<long>(
         new BoundedChannelOptions(1) { FullMode = BoundedChannelFullMode.DropOldest });
 
-    public JobQueue(JobLedger jobs, PrinterRepository printers, PrintService printer, FastApi api)
+    public JobQueue(JobLedger jobs, PrinterRepository printers, PrintService printService, FastApi api)
     {
         this.jobs = jobs;
         this.printers = printers;
-        this.printer = printer;
+        this.printService = printService;
         this.api = api;
     }
 
@@ -136,7 +136,7 @@ public sealed class JobQueue
                 // A drawer kick with no markup prints empty content. A null from FetchMarkup means
                 // the job was already finished or rescheduled there.
                 if ((job.Markup ?? (job.KickDrawer ? "" : await FetchMarkup(job))) is not { } markup) continue;
-                var result = await printer.Print(printerRow with { Copies = job.Copies }, WithLateNotice(markup, job, printerRow.CharsPerLine), job.KickDrawer);
+                var result = await printService.Print(printerRow with { Copies = job.Copies }, WithLateNotice(markup, job, printerRow.CharsPerLine), job.KickDrawer);
                 if (!result.Ok) down[job.PrinterId] = result.Message;
                 await Finish(job, result.Ok, result.Ok ? null : result.Message);
             }

@@ -101,7 +101,7 @@ internal sealed class ArtechHidReader : ICallerIdSource {
             var session = new ArtechReports(e => _stream.OnEvent(e, label));
             // Room for 64 reports per read; with 9-byte reports that is 576 bytes.
             var buffer = new byte[device.InputLength * ReportsPerRead];
-            var unexpected = new HashSet<int>();
+            var typesLogged = new HashSet<int>();
             var lastReportDumped = false;
             Task<int>? pending = null;
             // ReadAsync first, then wait on whichever of {that read, a tick}
@@ -134,7 +134,7 @@ internal sealed class ArtechHidReader : ICallerIdSource {
                             Log.Warn(Tag, $"{label}: unexpected report layout, first byte {report[0]:x2}");
                         }
                         // Each distinct type byte is logged once per open reader.
-                        if (unexpected.Add(report[ArtechReports.TypeIndex])) {
+                        if (typesLogged.Add(report[ArtechReports.TypeIndex])) {
                             Log.Info(Tag, $"{label}: reports of type {report[ArtechReports.TypeIndex]:x2}");
                         }
                     }

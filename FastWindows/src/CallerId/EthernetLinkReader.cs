@@ -96,7 +96,7 @@ internal sealed class EthernetLinkReader : ICallerIdSource {
     private async Task Listen(CancellationToken cancellation) {
         using var socket = new UdpClient(AddressFamily.InterNetwork);
 
-        socket.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.IpTimeToLive, true);
+        socket.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
 
         socket.EnableBroadcast = true;
 

@@ -84,7 +84,7 @@ internal static class Hid
       // buffer. It is 8 on 64-bit because of alignment and 6 on 32-bit, where the struct is
       // packed.
       Marshal.WriteInt32(detail, IntPtr.Size == 8 ? 8 : 6);
-      if (!SetupDiGetDeviceInterfaceDetailW(set, ref data, detail, (uint)size, out _, IntPtr.Zero))
+      if (!SetupDiGetDeviceInterfaceDetailW(set, ref data, detail, size, out _, IntPtr.Zero))
         return null;
       // The path text begins right after the four-byte cbSize field.
       return Marshal.PtrToStringUni(detail + 4);
