@@ -7,8 +7,6 @@ using Fast.Core.Update;
 namespace Fast.Windows;
 
 // The composition root: holds the services wired together at startup.
-// uses: DeviceCredentials, AppSettings, PrinterRepository, PrinterSync,
-//       PrintService, Pairing, PrintAgent, SupportAgent, UpdateState, WindowsPlatform
 internal sealed record Services(
     DeviceCredentials Credentials,
     AppSettings Settings,
